@@ -32,7 +32,6 @@ namespace CreateCrystalReport
         /// </summary>
         public String ExecuteReport(String ReportTemplate, String Parameters, String Driver, String Server, String Database, String Username, String Password, bool WindowsAuthentication, String OutputLocation)
         {
-            Dictionary<string, object> HashParameters = ExtractParameters(Parameters);
             ConnectionProperties ReportConnection = new ConnectionProperties
             {
                 Driver = Driver,
@@ -43,7 +42,7 @@ namespace CreateCrystalReport
                 WindowsAuthentication = WindowsAuthentication
             };
 
-            return GenerateReport(ReportTemplate, HashParameters, ReportConnection, OutputLocation);
+            return GenerateReport(ReportTemplate, Parameters, ReportConnection, OutputLocation);
         }
 
         private static Dictionary<String, object> ExtractParameters(String Params)
@@ -75,17 +74,15 @@ namespace CreateCrystalReport
                             EndValue = match.Groups["endValue"].Value
                         };
                         // A parameter value holding several bracketed ranges adds its name once
-                        // per range, so the second Add throws on the duplicate key; the exception
-                        // escapes ExtractParameters, which runs before GenerateReport's try, so it
-                        // reaches the COM caller instead of coming back as error text.
+                        // per range, so the second Add throws on the duplicate key; GenerateReport
+                        // returns that message as error text.
                         paramDict.Add(paramVal[0], rangeValue);
                     }
                 }
                 else
                 {
                     ParameterDiscreteValue discreteValue = new ParameterDiscreteValue { Value = paramVal[1] };
-                    // A name repeated across pairs also throws here on the duplicate key, outside
-                    // GenerateReport's error handling.
+                    // A name repeated across pairs also throws here on the duplicate key.
                     paramDict.Add(paramVal[0], discreteValue);
                 }
 
@@ -94,11 +91,13 @@ namespace CreateCrystalReport
             return paramDict;
         }
 
-        private static String GenerateReport(String ReportTemplate, Dictionary<String, object> Parameters, ConnectionProperties Connection, String OutputLocation)
+        private static String GenerateReport(String ReportTemplate, String Parameters, ConnectionProperties Connection, String OutputLocation)
         {
             String Error;
             try
             {
+                // Parsed inside the try so that a repeated parameter name comes back as error text.
+                Dictionary<String, object> HashParameters = ExtractParameters(Parameters);
                 String Folder = Path.GetDirectoryName(OutputLocation);
                 // A bare file name yields an empty folder, which Directory.Exists rejects, so the
                 // output path needs a folder part.
@@ -111,7 +110,7 @@ namespace CreateCrystalReport
                 // exported.
                 if (!Connect(Report, Connection, out Error)) return "Failed to apply connection information. Error: " + Error;
 
-                foreach (KeyValuePair<String, object> Param in Parameters)
+                foreach (KeyValuePair<String, object> Param in HashParameters)
                 {
                     Report.SetParameterValue(Param.Key, Param.Value);
                 }

@@ -49,6 +49,9 @@ namespace CreateCrystalReport.Tests
             Assert.StartsWith("Failed to apply connection information. Error: Connection to table Orders failed.", WrongPassword);
             Assert.Contains("Windows Authentication=[No]", WrongPassword);
             Assert.Contains("Connection to table Missing failed.", Run("Orders\nLines/Missing", ""));
+
+            Assert.Contains("same key", Run("Orders", "Year=2020;Year=2021"));
+            Assert.Contains("same key", Run("Orders", "Span=[1 .. 3][5 .. 9]"));
         }
 
         [Fact]
