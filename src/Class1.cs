@@ -151,16 +151,14 @@ namespace CreateCrystalReport
 
             if (!SetConnectionInfo(Report, ReportConnectionInfo, out Error)) return false;
 
-            CrystalDecisions.CrystalReports.Engine.Sections Secciones = Report.ReportDefinition.Sections;
-            foreach (CrystalDecisions.CrystalReports.Engine.Section Seccion in Secciones)
+            foreach (CrystalDecisions.CrystalReports.Engine.Section Seccion in Report.ReportDefinition.Sections)
             {
-                ReportObjects ReportObjects = Seccion.ReportObjects;
-                foreach (ReportObject ReportObject in ReportObjects)
+                foreach (ReportObject ReportObject in Seccion.ReportObjects)
                 {
                     if (ReportObject.Kind == ReportObjectKind.SubreportObject)
                     {
                         var Subreport = (SubreportObject)ReportObject;
-                        ReportDocument subReportDocument = (Subreport).OpenSubreport(Subreport.SubreportName);
+                        ReportDocument subReportDocument = Subreport.OpenSubreport(Subreport.SubreportName);
                         // Subreports are found only in the main report's sections and each gets
                         // the same logon; a failure in any one stops the whole connection step.
                         if (!SetConnectionInfo(subReportDocument, ReportConnectionInfo, out Error)) return false;
