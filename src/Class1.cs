@@ -115,10 +115,8 @@ namespace CreateCrystalReport
                     Report.SetParameterValue(Param.Key, Param.Value);
                 }
 
-                var DestinationOption = new DiskFileDestinationOptions() { DiskFileName = OutputLocation };
-
                 ExportOptions op = Report.ExportOptions;
-                op.DestinationOptions = DestinationOption;
+                op.DestinationOptions = new DiskFileDestinationOptions { DiskFileName = OutputLocation };
                 op.ExportDestinationType = ExportDestinationType.DiskFile;
                 op.ExportFormatType = ExportFormatType.PortableDocFormat;
                 Report.Export();
