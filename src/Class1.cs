@@ -170,9 +170,9 @@ namespace CreateCrystalReport
         {
             Error = "";
             // The error text lists server, database, user and authentication mode but leaves the
-            // password out.
+            // password out, so the Pwd part of the connection string in ServerName is cut.
             var ParamsAsString = String.Format("Server=[{0}] Database=[{1}] User=[{2}] Windows Authentication=[{3}]",
-                    Connection.ServerName, Connection.DatabaseName, Connection.UserID, Connection.IntegratedSecurity ? "Yes" : "No");
+                    Regex.Replace(Connection.ServerName, "Pwd=[^;]*;", ""), Connection.DatabaseName, Connection.UserID, Connection.IntegratedSecurity ? "Yes" : "No");
             foreach (CrystalDecisions.CrystalReports.Engine.Table CrystalTable in Report.Database.Tables)
             {
                 TableLogOnInfo logOnInfo = CrystalTable.LogOnInfo;

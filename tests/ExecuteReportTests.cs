@@ -48,6 +48,7 @@ namespace CreateCrystalReport.Tests
             String WrongPassword = Run("Orders\nLines/OrderLines", "", "wrong");
             Assert.StartsWith("Failed to apply connection information. Error: Connection to table Orders failed.", WrongPassword);
             Assert.Contains("Windows Authentication=[No]", WrongPassword);
+            Assert.DoesNotContain("wrong", WrongPassword);
             Assert.Contains("Connection to table Missing failed.", Run("Orders\nLines/Missing", ""));
 
             Assert.Contains("same key", Run("Orders", "Year=2020;Year=2021"));
