@@ -94,6 +94,7 @@ namespace CreateCrystalReport
         private static String GenerateReport(String ReportTemplate, String Parameters, ConnectionProperties Connection, String OutputLocation)
         {
             String Error;
+            ReportDocument Report = null;
             try
             {
                 // Parsed inside the try so that a repeated parameter name comes back as error text.
@@ -103,7 +104,7 @@ namespace CreateCrystalReport
                 // output path needs a folder part.
                 if ((Folder != null) && (!Directory.Exists(Folder))) return "Folder " + Folder + " does not exist.";
 
-                ReportDocument Report = new ReportDocument();
+                Report = new ReportDocument();
                 if (!File.Exists(ReportTemplate)) return "Report template " + ReportTemplate + " does not exist.";
                 Report.Load(ReportTemplate);
                 // Logon must be applied before parameter values are set and the report is
@@ -128,6 +129,16 @@ namespace CreateCrystalReport
                 // Every failure inside this method comes back as message text; an empty string
                 // means the PDF was written.
                 return E.Message;
+            }
+            finally
+            {
+                // Closing on every return, early or not, releases the engine's print job and
+                // temporary files.
+                if (Report != null)
+                {
+                    Report.Close();
+                    Report.Dispose();
+                }
             }
         }
 

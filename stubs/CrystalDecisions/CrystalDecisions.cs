@@ -131,7 +131,7 @@ namespace CrystalDecisions.CrystalReports.Engine
         public Sections Sections { get; } = new Sections { new Section() };
     }
 
-    public class ReportDocument
+    public class ReportDocument : IDisposable
     {
         private String FileName = "";
         private readonly Dictionary<String, ReportDocument> Subreports = new Dictionary<String, ReportDocument>();
@@ -180,6 +180,21 @@ namespace CrystalDecisions.CrystalReports.Engine
                 foreach (Table ReportTable in Subreport.Database.Tables) Lines.Add("Table " + Subreport.FileName + "/" + ReportTable.Location);
             }
             WritePdf(ExportOptions.DestinationOptions.DiskFileName, Lines);
+        }
+
+        // Unloads the template; the stand-in holds no engine job or temporary file to release.
+        public void Close()
+        {
+            FileName = "";
+            Database.Tables.Clear();
+            ReportDefinition.Sections[0].ReportObjects.Clear();
+            Subreports.Clear();
+            Parameters.Clear();
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
 
         // One page of Helvetica text lines, with the cross-reference table that PDF readers need.
